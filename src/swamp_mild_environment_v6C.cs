@@ -265,7 +265,7 @@ namespace MelteVia
 
         private void OnDestroy()
         {
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(modGUID);
         }
     }
 }
