@@ -8,22 +8,22 @@ using System.Reflection;
 public static class Program
 {
     // BepInEx creates the plug-in, Unity calls its Awake
-    public static swamp_mild_environment_v6C load_plugin()
+    public static swamp_mild_environment load_plugin()
     {
-        var plugin = new swamp_mild_environment_v6C();
+        var plugin = new swamp_mild_environment();
         call(plugin, "Awake");
         return plugin;
     }
 
     // Unity calls OnDestroy when the game closes
-    public static void unload_plugin(swamp_mild_environment_v6C plugin)
+    public static void unload_plugin(swamp_mild_environment plugin)
     {
         call(plugin, "OnDestroy");
     }
 
-    static private void call(swamp_mild_environment_v6C plugin, string method)
+    static private void call(swamp_mild_environment plugin, string method)
     {
-        typeof(swamp_mild_environment_v6C).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
+        typeof(swamp_mild_environment).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
     }
 
     // the environments the plug-in names and the swamp's own, each with small fog densities; three biomes

@@ -12,7 +12,7 @@ using Xunit;
 public class PluginTests : IDisposable
 {
     private const string config_path = "BepInEx/config/MelteVia.swamp_mild_environment.cfg";
-    private swamp_mild_environment_v6C my_plugin;
+    private swamp_mild_environment my_plugin;
 
     // a new game with these settings in the config file, loaded as the example loads it
     private void start(string settings)
@@ -20,8 +20,8 @@ public class PluginTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(config_path));
         File.WriteAllText(config_path, settings);
         var flags = BindingFlags.Static | BindingFlags.NonPublic;
-        typeof(swamp_mild_environment_v6C).GetField("my_last_env_name", flags).SetValue(null, "Clear");
-        typeof(swamp_mild_environment_v6C).GetField("my_biome_on", flags).SetValue(null, false);
+        typeof(swamp_mild_environment).GetField("my_last_env_name", flags).SetValue(null, "Clear");
+        typeof(swamp_mild_environment).GetField("my_biome_on", flags).SetValue(null, false);
         my_plugin = Program.load_plugin();
     }
 

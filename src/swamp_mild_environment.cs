@@ -9,7 +9,7 @@ namespace MelteVia
 {
     [BepInPlugin(modGUID, modName, modVersion)]
     [BepInProcess("valheim.exe")]
-    public class swamp_mild_environment_v6C : BaseUnityPlugin
+    public class swamp_mild_environment : BaseUnityPlugin
     {
         private const string modGUID = "MelteVia.swamp_mild_environment";
         private const string modName = "Swamp Mild Environment";
