@@ -258,8 +258,7 @@ namespace MelteVia
         static private float randomFloat(float min, float max)
         {
             Random random = new Random();
-            double val = (random.NextDouble() * (max - min) + min);
-            return (float)val;
+            return (float)(random.NextDouble() * (max - min) + min);
         }
 
 
