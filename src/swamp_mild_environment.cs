@@ -172,7 +172,7 @@ namespace MelteVia
 
                 if (my_last_env_name != current_env.m_name)
                 {
-                    if (current_env.m_name != "SwampRain")
+                    if (current_env.m_name != my_swamp_env_name)
                     {
                         my_last_env_name = current_env.m_name;
                         my_last_env = current_env;
@@ -190,7 +190,7 @@ namespace MelteVia
 
                 if (my_lastBiome != current_biome && current_biome != "None")
                 {
-                    if (current_biome != "Swamp" && current_biome != "None")
+                    if (current_biome != target_biome && current_biome != "None")
                     {
                         my_lastBiome = current_biome;
                     }
